@@ -122,6 +122,13 @@ namespace AutoUpdater
 
         void webClient_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            if (e.Error != null || e.Cancelled)
+            {
+                MessageBox.Show("Update failed! " + (e.Error != null ? e.Error.Message : "Download cancelled"));
+                LabelStatus.Content = "Update failed!";
+                return;
+            }
+
             WriteLog("webClient_DownloadFileCompleted, StartDecompressUpdateFile");
             StartDecompressUpdateFile();
         }
@@ -138,6 +145,12 @@ namespace AutoUpdater
 
         void _backgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                MessageBox.Show("Update failed! " + e.Error.Message);
+                LabelStatus.Content = "Update failed!";
+                return;
+            }
 
             MessageBox.Show("Update Complete !");
 
@@ -162,6 +175,7 @@ namespace AutoUpdater
                 WriteLog(ex.Message);
                 WriteLog(ex.Source);
                 WriteLog(ex.StackTrace);
+                throw;
             }
             
 
@@ -283,6 +297,7 @@ namespace AutoUpdater
             {
                 WriteLog("//------" + e.Message);
                 WriteLog(e.StackTrace);
+                throw;
             }
 
 
