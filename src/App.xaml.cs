@@ -42,8 +42,7 @@ namespace AutoUpdater
 
         protected override void OnStartup(System.Windows.StartupEventArgs e)
         {
-            AppDomain domain = AppDomain.CurrentDomain;
-            domain.UnhandledException += new UnhandledExceptionEventHandler(GlobalExceptionHandler);
+            AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(GlobalExceptionHandler);
 
             if(e.Args.Length == 2)
             {

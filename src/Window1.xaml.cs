@@ -81,8 +81,6 @@ namespace AutoUpdater
             webClient.DownloadProgressChanged += new DownloadProgressChangedEventHandler(webClient_DownloadProgressChanged);
             webClient.DownloadFileCompleted += new AsyncCompletedEventHandler(webClient_DownloadFileCompleted);
    
-            var localPath = AppDomain.CurrentDomain.SetupInformation.PrivateBinPath;
-
             var save = AppDomain.CurrentDomain.BaseDirectory + @"Updater\update.zip";
             webClient.DownloadFileAsync(new Uri(App.RequestUrl), save);
             webClient.BaseAddress = save;
@@ -288,7 +286,7 @@ namespace AutoUpdater
                                 }
                             }
 
-                            _backgroundWorker.ReportProgress((int)(((double)currentSize / (double)totalSize) * 100));
+                            _backgroundWorker.ReportProgress((int)(((double)currentSize / totalSize) * 100));
                         }
                     }
                 }
