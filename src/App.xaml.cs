@@ -68,10 +68,10 @@ namespace AutoUpdater
 
         public static void ErrorLog(Exception e)
         {
-            string curDir = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "ErrorLog");
-            string logPath = Path.Combine(curDir, "ErrorLog.txt");
+            string logDir = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "ErrorLog");
+            string logPath = Path.Combine(logDir, "ErrorLog.txt");
 
-            Directory.CreateDirectory(curDir);
+            Directory.CreateDirectory(logDir);
 
             FileInfo info = new FileInfo(logPath);
 

@@ -267,7 +267,7 @@ namespace AutoUpdater
                             WriteLog("File:" + fileName);
                             WriteLog("File Full Path:" + Path.Combine(Path.GetFullPath(dirName),fileName));
 
-                            using (FileStream streamWriter = File.Create(Path.Combine(Path.GetFullPath(dirName), fileName)))
+                            using (FileStream fileStream = File.Create(Path.Combine(Path.GetFullPath(dirName), fileName)))
                             {
                                 int size;
                                 byte[] data = new byte[2048];
@@ -277,7 +277,7 @@ namespace AutoUpdater
 
                                     if (size > 0)
                                     {
-                                        streamWriter.Write(data, 0, size);
+                                        fileStream.Write(data, 0, size);
                                     }
                                     else
                                         break;
